@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Decoder;
+using static InSim.Decoder;
 using TcpConnection;
 
 namespace InSim
@@ -17,7 +17,7 @@ namespace InSim
         /// Any address with port 0 lets the UDP receive accept a packet from any sender. Each
         /// receive overwrites this with the sender's endpoint.
         /// </summary>
-        IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
+        internal IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
 
         public bool connected = false;
         public int InSimVersion;

@@ -941,8 +941,8 @@ namespace LFSBuddy
 			{
 				cmd = "!top FXR "+currentTrackName;
 				Top(UCID, User.PLID, User.userName, User.nickName, cmd, false,"FXR",5);
-				cmd = "!top XXR "+currentTrackName;
-				Top(UCID, User.PLID, User.userName, User.nickName, cmd, false,"XXR",5);
+				cmd = "!top XRR "+currentTrackName;
+				Top(UCID, User.PLID, User.userName, User.nickName, cmd, false,"XRR",5);
 				cmd = "!top FZR "+currentTrackName;
 				Top(UCID, User.PLID, User.userName, User.nickName, cmd, false,"FZR",5);
 				return true;
@@ -1365,11 +1365,10 @@ namespace LFSBuddy
 
 				if(!TCPmode)
 				{
-					UdpClient udpClient = new UdpClient(host,port);
-					IPEndPoint fromIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-					if(!(fromIpEndPoint.Port == ((IPEndPoint)udpClient.Client.RemoteEndPoint).Port))
+					IPEndPoint fromIpEndPoint = insimConnection.remoteEP;
+					if(!(fromIpEndPoint.Port == port))
 					{
-						Console.WriteLine("Received UDP packet from unknown port {0}", ((IPEndPoint)udpClient.Client.RemoteEndPoint).Port);
+						Console.WriteLine("Received UDP packet from unknown port {0}", fromIpEndPoint.Port);
 						continue;
 					}
 				}
@@ -1718,7 +1717,7 @@ namespace LFSBuddy
 									
 									if(ShowSplitPB && currInfoPlayer.showSplitPB && SPBaction != "")
 									{
-										SPBaction = SPBaction.Replace("{AvgSpeed}",string.Format("{0:n}",getSpeed(currInfoPlayer.unitSpeedKmh,trackInfo.getAvgSpeed(currentTrackName,DLAP.LTime)))).Replace("{LapTime}",timeConv.LongToHMS(DLAP.LTime));
+										SPBaction = SPBaction.Replace("{AvgSpeed}",string.Format("{0:n}",getSpeed(currInfoPlayer.unitSpeedKmh,trackInfo.getAvgSpeed(currentTrackName,DLAP.LTime)))).Replace("{LapTime}",EscapeActionSeparators(timeConv.LongToHMS(DLAP.LTime)));
 										MyActionScript(currInfoPlayer,SPBaction,':',true);
 									}
 									
@@ -2258,13 +2257,13 @@ namespace LFSBuddy
 
 								if(EndPitPrivMess != "")
 								{
-									msgCpt1 = EndPitPrivMess.Replace("{PitTime}",timeConv.LongToHMS(DPSF.STime));
+									msgCpt1 = EndPitPrivMess.Replace("{PitTime}",EscapeActionSeparators(timeConv.LongToHMS(DPSF.STime)));
 									MyActionScript(currInfoPlayer,msgCpt1,':',true);
 								}
 								
 								if(OnEndPit != "")
 								{
-									msgCpt1 = OnEndPit.Replace("{PitTime}",timeConv.LongToHMS(DPSF.STime));
+									msgCpt1 = OnEndPit.Replace("{PitTime}",EscapeActionSeparators(timeConv.LongToHMS(DPSF.STime)));
 									MyActionScript(currInfoPlayer,msgCpt1,':',true);
 								}
 							}
@@ -2485,23 +2484,23 @@ namespace LFSBuddy
 					workedLine = workedLine.Replace("{Laps}",currInfoPlayer.laps.ToString());
 					workedLine = workedLine.Replace("{RaceLaps}",raceLaps.ToString());
 					workedLine = workedLine.Replace("{SessLaps}",currInfoPlayer.sessLaps.ToString());
-					workedLine = workedLine.Replace("{TotalPitTime}",timeConv.LongToHMS(currInfoPlayer.totalPitTime));
+					workedLine = workedLine.Replace("{TotalPitTime}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.totalPitTime)));
 					
 					workedLine = workedLine.Replace("{UnitSpeed}",getUnitSpeed(currInfoPlayer.unitSpeedKmh));
 					
-					workedLine = workedLine.Replace("{BestLapTime}",timeConv.LongToHMS(currInfoPlayer.PBLTime));
+					workedLine = workedLine.Replace("{BestLapTime}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.PBLTime)));
 					
 
 					workedLine = workedLine.Replace("{voteMinimumPlayers}",voteMinimumPlayers.ToString());
-					workedLine = workedLine.Replace("{RefLapTime}",timeConv.LongToHMS(refLTime));
+					workedLine = workedLine.Replace("{RefLapTime}",EscapeActionSeparators(timeConv.LongToHMS(refLTime)));
 					
-					workedLine = workedLine.Replace("{CurSplit}",timeConv.LongToHMS(currInfoPlayer.currSplit));
+					workedLine = workedLine.Replace("{CurSplit}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.currSplit)));
 
-					workedLine = workedLine.Replace("{BestSplit}",timeConv.LongToHMS(currInfoPlayer.bestSplit));
-					workedLine = workedLine.Replace("{DiffSplit}",timeConv.LongToHMS(currInfoPlayer.diffSplit));	
+					workedLine = workedLine.Replace("{BestSplit}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.bestSplit)));
+					workedLine = workedLine.Replace("{DiffSplit}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.diffSplit)));	
 					
 					workedLine = workedLine.Replace("{BestSpeed}",string.Format("{0:n}",getSpeed(currInfoPlayer.unitSpeedKmh,currInfoPlayer.bestSpeed)));
-					workedLine = workedLine.Replace("{Tpb}",timeConv.LongToHMS(currInfoPlayer.TPb));
+					workedLine = workedLine.Replace("{Tpb}",EscapeActionSeparators(timeConv.LongToHMS(currInfoPlayer.TPb)));
 					
 					if(currInfoPlayer.viewSPBSplit == 'P')
 					{

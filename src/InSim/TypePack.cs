@@ -1,0 +1,12 @@
+//	<summary>
+//		InSim packet types.
+//	</summary>
+namespace InSim {
+    internal enum TypePack : byte {
+        ISP_NONE = 0, ISP_ISI, ISP_VER, ISP_TINY, ISP_SMALL, ISP_STA, ISP_SCH, ISP_SFP, ISP_SCC, ISP_CPP,
+        ISP_ISM = 10, ISP_MSO, ISP_III, ISP_MST, ISP_MTC, ISP_MOD, ISP_VTN, ISP_RST, ISP_NCN, ISP_CNL,
+        ISP_CPR = 20, ISP_NPL, ISP_PLP, ISP_PLL, ISP_LAP, ISP_SPX, ISP_PIT, ISP_PSF, ISP_PLA, ISP_CCH,
+        ISP_PEN = 30, ISP_TOC, ISP_FLG, ISP_PFL, ISP_FIN, ISP_RES, ISP_REO, ISP_NLP, ISP_MCI, ISP_MSX,
+        ISP_MSL = 40, ISP_CRS, ISP_BFN, ISP_AXI, ISP_AXO, ISP_BTN, ISP_BTC, ISP_BTT = 47
+    }
+}
