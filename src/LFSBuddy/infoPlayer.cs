@@ -62,7 +62,7 @@ namespace LFSBuddy
 		public long splitLast;
 		public long TPb;
 		long[] bestSector = new long[4];
-		int splitsInLap;
+		int splitCount;
 
 		// Car state, from MCI
 		public int idleticks;
@@ -119,7 +119,7 @@ namespace LFSBuddy
 			long wrSplit = wr.getSplit(track, CName, split);
 			if (bestSector[i] == 0 || time - splitLast < bestSector[i])
 				bestSector[i] = time - splitLast;
-			splitsInLap = split;
+			splitCount = Math.Max(splitCount, split);
 
 			newPBBestSplit = PBSplit[i] == 0 || time < PBSplit[i];
 			newSessBestSplit = sessBestSplit[i] == 0 || time < sessBestSplit[i];
@@ -158,14 +158,13 @@ namespace LFSBuddy
 			if (newSessBestSplit)
 				sessBestLap = time;
 
-			// Theoretical best: the best sectors seen, once each sector of the lap has one
+			// Theoretical best: the sum of the best sectors seen, once each sector has one
 			if (bestSector[3] == 0 || time - splitLast < bestSector[3])
 				bestSector[3] = time - splitLast;
 			TPb = bestSector[3];
-			for (int i = 0; i < splitsInLap; i++)
+			for (int i = 0; i < splitCount; i++)
 				TPb = bestSector[i] == 0 || TPb == 0 ? 0 : TPb + bestSector[i];
 			splitLast = 0;
-			splitsInLap = 0;
 		}
 
 		public void UpdateState(double x, double y, double z, double speed, double direction, double heading, double angVel, double unused1, double unused2, double unused3, double minAngVel, double accelerationStartSpeed, double accelerationEndSpeed)
