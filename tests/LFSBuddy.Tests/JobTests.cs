@@ -270,8 +270,8 @@ namespace LFSBuddy.Tests
         [Fact]
         public void J20_RunsScheduledActionsOnceAtTheirMinute()
         {
-            if (DateTime.Now.Second > 54) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
-            using Run r = new Run("ScheduledAction=" + DateTime.Now.AddMinutes(1).ToString("H'h'mm") + ":" + DateTime.Now.ToString("dddd H'h'mm") + "|/msg Now");
+            if (DateTime.Now.Second > 50) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
+            using Run r = new Run("ScheduledAction=" + DateTime.Now.AddMinutes(1).ToString("H'h'mm") + ":" + DateTime.Now.DayOfWeek + DateTime.Now.ToString(" H'h'mm") + "|/msg Now");
             r.Start().Expect("MST /msg Now", 2500);
             r.None("MST /msg Now", 2500);
         }
