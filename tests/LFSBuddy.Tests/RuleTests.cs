@@ -122,7 +122,8 @@ namespace LFSBuddy.Tests
             Assert.Equal(new[] { "bo", "Al" }, db.GetTable("BL1", "XRT").Cast<Db.DriverLapEntry>().Select(e => e.userName));
             Assert.Equal(new[] { "Al" }, db.GetTable("BL1", "XRT", "A", false).Cast<Db.DriverLapEntry>().Select(e => e.userName));
             Assert.Equal(new[] { "FZR", "XRT" }, db.GetCars("BL1").Cast<string>());
-            Assert.Equal(new long[] { 95000, 1, 2, 3 }, db.retreiveRow("AL", "XRT", "BL1") is var s ? s.splitTime.Prepend(s.personalBestLapTime) : null);
+            PlayerStats alXrt = db.retreiveRow("AL", "XRT", "BL1");
+            Assert.Equal(new long[] { 95000, 1, 2, 3 }, alXrt.splitTime.Prepend(alXrt.personalBestLapTime));
             Assert.Equal(0, db.retreiveRow("zed", "XRT", "BL1").personalBestLapTime);
             Assert.True(db.updtPBNeeded(file) && !db.updtPBNeeded(sync));
             Assert.False(db.ReLoad(sync, "", "", "", ""));
