@@ -105,6 +105,9 @@ namespace LFSBuddy
 			sessLaps = 0;
 			Array.Clear(sessBestSplit);
 			Array.Clear(sessBestSplitDiff);
+			Array.Clear(bestSector);
+			splitCount = 0;
+			TPb = 0;
 		}
 
 		// The difference to a best time, 0 when there is none yet.

@@ -89,7 +89,7 @@ namespace LFSBuddy.Tests
             p.clearSessionInfo();
             p.updateLap(101000, 100000, 0, "BL1");
             Assert.True(!p.isNewPBLtime && !p.newSessBestSplit && !p.newWRBestSplit);
-            Assert.Equal(new long[] { 89000, 0, 86000 }, new[] { p.PBLTime, p.sessBestSplitDiffLast, p.TPb });
+            Assert.Equal(new long[] { 89000, 0, 101000 }, new[] { p.PBLTime, p.sessBestSplitDiffLast, p.TPb });
         }
 
         [Fact]
