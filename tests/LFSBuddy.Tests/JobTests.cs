@@ -316,6 +316,7 @@ namespace LFSBuddy.Tests
             using Run r = new Run("FtpServer=127.0.0.1:" + port, "FtpLogin=u", "FtpPasswd=p", "FtpRemotePath=/", "PBAction=/msg PB");
             string dir = Directory.CreateDirectory(Path.Combine(r.Dir, "ftp")).FullName, uploaded = Path.Combine(dir, "PB.dat");
             using Process ftp = Process.Start("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -u u -P p -d {dir}");
+            Run.WaitForPort(port);
             try
             {
                 r.Start().Send(Alice, AliceXrt, "lap 1 1:50.00").Expect("MST /msg PB");
@@ -333,7 +334,7 @@ namespace LFSBuddy.Tests
             using Process pubstat = Process.Start("python3", $"{Run.Root}/stubs/PubStat/pubstat.py {port}");
             try
             {
-                Thread.Sleep(1000);
+                Run.WaitForPort(port);
                 HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
                 using Run r = new Run("PubStatIdk=key", "PrivMessSpb1Low=Low {typ} {BestSplit}", "PrivMessSpb1Up=Up {typ} {DiffSplit}");
                 r.Start();

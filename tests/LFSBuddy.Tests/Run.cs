@@ -57,6 +57,13 @@ namespace LFSBuddy.Tests
             return port;
         }
 
+        // Waits until a server started in another process takes connections on the port.
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                try { new TcpClient("127.0.0.1", port).Dispose(); return; } catch (SocketException) { }
+        }
+
         public void Write(string file, params string[] lines) => File.WriteAllLines(Path.Combine(Dir, file), lines);
 
         public string Read(string file) => File.ReadAllText(Path.Combine(Dir, file));
