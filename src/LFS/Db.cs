@@ -50,6 +50,12 @@ namespace LFS
 			return track + "|" + car + "|" + user.ToLower();
 		}
 
+		// A group's letter, or "" for no group.
+		static string Group(int group)
+		{
+			return group == -1 ? "" : ((char)(group + 'A')).ToString();
+		}
+
 		// The rows of a database file, or null when it can't be read.
 		static Hashtable Read(string file)
 		{
@@ -137,7 +143,7 @@ namespace LFS
 							DriverLapEntry entry = (DriverLapEntry)row.Value;
 							PlayerStats stats = entry.playerStats;
 							writer.WriteLine(string.Join("|", key[0], key[1], entry.userName, stats.nickName, stats.personalBestLapTime,
-								stats.splitTime[0], stats.splitTime[1], stats.splitTime[2], entry.group == -1 ? "" : ((char)(entry.group + 'A')).ToString()));
+								stats.splitTime[0], stats.splitTime[1], stats.splitTime[2], Group(entry.group)));
 						}
 					}
 				}
@@ -208,7 +214,7 @@ namespace LFS
 				{
 					DriverLapEntry entry = (DriverLapEntry)row.Value;
 					if (((string)row.Key).StartsWith(prefix, StringComparison.Ordinal) && entry.playerStats.personalBestLapTime != 0
-						&& (filter == "" || (entry.group != -1 && ((char)(entry.group + 'A')).ToString() == filter)))
+						&& (filter == "" || Group(entry.group) == filter))
 						table.Add(entry);
 				}
 			}
