@@ -66,6 +66,7 @@ public class ThreadUpload
             catch (Exception e)
             {
                 Console.WriteLine("Caught Error ftp.login:" + e.Message);
+                File.Delete(this.filenameDest);
                 return;
             }
 

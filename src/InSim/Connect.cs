@@ -41,7 +41,7 @@ namespace InSim
 
         public void CloseTCP()
         {
-            this.uc.Close();
+            this.tc.Close();
         }
 
         public void CloseUDP()
@@ -167,6 +167,7 @@ namespace InSim
                     // sleep for 1 second
                     System.Threading.Thread.Sleep(1000);
                     Console.Write(".");
+                    uc.Close();
                     continue;
                 }
                 break;

@@ -335,7 +335,7 @@ namespace LFSBuddy
 			string s = settingsReader.Get("AliasAction");
 			if (!s.EndsWith("|"))
 			{s += '|';}
-			autoActionLines = (s+settingsReader.Get("AutoAction")).Split('|');
+			autoActionLines = (s+settingsReader.Get("AutoAction")).Split('|',StringSplitOptions.RemoveEmptyEntries);
 				
 			s = "";
 			s = settingsReader.Get("AdminCmds");
@@ -345,7 +345,7 @@ namespace LFSBuddy
 			if (!s.EndsWith("|"))
 			{s += '|';}
 			s += settingsReader.Get("MiscCmds");
-			autoMsgLinesPrivate = (s).Split('|');
+			autoMsgLinesPrivate = (s).Split('|',StringSplitOptions.RemoveEmptyEntries);
 			
 
 			RaceStartAction = settingsReader.Get("RaceStartAction");
@@ -430,23 +430,23 @@ namespace LFSBuddy
 			
 			// Acceleration Server
 			try {
-				AccelerationStartSpeed = double.Parse(settingsReader.Get("AccelerationStartSpeed").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator));
+				AccelerationStartSpeed = double.Parse(settingsReader.Get("AccelerationStartSpeed").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
 			} catch (Exception) {}
 			
 			try {
-				AccelerationEndSpeed = double.Parse(settingsReader.Get("AccelerationEndSpeed").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator));
+				AccelerationEndSpeed = double.Parse(settingsReader.Get("AccelerationEndSpeed").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
 			} catch (Exception) {}
 			
 			try {
-				AccelerationStartSpeedMph = double.Parse(settingsReader.Get("AccelerationStartSpeedMph").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator));
+				AccelerationStartSpeedMph = double.Parse(settingsReader.Get("AccelerationStartSpeedMph").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
 			} catch (Exception) {}
 			
 			try {
-				AccelerationEndSpeedMph = double.Parse(settingsReader.Get("AccelerationEndSpeedMph").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator));
+				AccelerationEndSpeedMph = double.Parse(settingsReader.Get("AccelerationEndSpeedMph").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
 			} catch (Exception) {}
 			
 			try {
-				AccelerationPrivateMaxTime = double.Parse(settingsReader.Get("AccelerationPrivateMaxTime").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator));
+				AccelerationPrivateMaxTime = double.Parse(settingsReader.Get("AccelerationPrivateMaxTime").Replace(".",System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
 			} catch (Exception) {}
 			
 			AccelerationPrivateMessage = settingsReader.Get("AccelerationPrivateMessage");
@@ -971,8 +971,8 @@ namespace LFSBuddy
 			if(a!=-1)
 			{
 				bResult = false;
-				string[] p = reqline.Substring(a+1).Split(',');
-				reqline = reqline.Substring(0,a);
+				string[] p = reqline.Substring(a+1).Split('&')[0].Split(',');
+				reqline = reqline.Remove(a,reqline.Substring(a).Split('&')[0].Length);
 				foreach (string memberauth in p)
 				{
 					if(UseUsernameForAuthentication)
@@ -992,6 +992,7 @@ namespace LFSBuddy
 						}
 					}
 				}
+				if(bResult) return true;
 			}
 			
 			a = reqline.IndexOf("&");
@@ -1080,7 +1081,7 @@ namespace LFSBuddy
 				foreach (LFS.Db.DriverLapEntry PosusArr in Posus)
 				{
 					string nickuserqualPos = PosusArr.playerStats.nickName.Replace("^0","").Replace("^1","").Replace("^2","").Replace("^3","").Replace("^4","").Replace("^5","").Replace("^6","").Replace("^7","").Replace("^8","");
-					if(nickuserqualPos.IndexOf(realnickName) != -1)
+					if(nickuserqualPos == realnickName)
 					{
 						posqual = ixcpt;
 						break;
@@ -1317,7 +1318,7 @@ namespace LFSBuddy
 			{
 				foreach(string alineS in LicenseSystemActionLines.Split('|'))
 				{
-					Tasks.Add(new Task(alineS, DateTime.Now + new TimeSpan(0,0,5)));
+					lock(Tasks) Tasks.Add(new Task(alineS, DateTime.Now + new TimeSpan(0,0,5)));
 				}
 			}
 			
@@ -1439,7 +1440,7 @@ namespace LFSBuddy
 							{
 								foreach(string alineS in RaceStartAction.Split('|'))
 								{
-									Tasks.Add(new Task(alineS, DateTime.Now + new TimeSpan(0,0,5)));
+									lock(Tasks) Tasks.Add(new Task(alineS, DateTime.Now + new TimeSpan(0,0,5)));
 								}
 							}
 
@@ -2583,6 +2584,7 @@ namespace LFSBuddy
 		private void ScheduleTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			try {
+				lock(Tasks)
 				for (int x=0;x<Tasks.Count;x++)
 				{
 					Task task = (Task)Tasks[x];
@@ -2817,7 +2819,7 @@ namespace LFSBuddy
 							isfound = false;
 							foreach (string shCTName in shortTrackNames)
 							{
-								if (packettop[x].IndexOf(shCTName) != -1)
+								if (packettop[x].IndexOf(shCTName) != -1 && packettop[x].IndexOf(shCTName+"R") == -1)
 								{   
 									lrepTrack = (string)shortTrackNames[indcho];
 									isfound = true;

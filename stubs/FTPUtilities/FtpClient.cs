@@ -12,7 +12,8 @@ namespace FTPUtilities
         public FtpClient(string server, string user, string password)
         {
             string[] hostPort = server.Split(':');
-            client = new FluentFTP.FtpClient(hostPort[0], user, password, hostPort.Length > 1 ? int.Parse(hostPort[1]) : 21);
+            client = new FluentFTP.FtpClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : 21);
+            client.Credentials = new System.Net.NetworkCredential(user, password);
         }
 
         public void Login()

@@ -96,13 +96,14 @@ namespace LFSBuddy.Tests
         {
             using Run r = new Run();
             r.Write("PB.dat", "BL1|XRT|alice|Alice|95000|30000|60000|80000|A", "BL1|XRT|bob|Bob|90000|0|0|0|B", "BL1|XRT|carl|Carl|99000|0|0|0|A",
-                "BL1|FZR|bob|Bob|85000|0|0|0|", "BL1|XRR|dan|Dan|88000|0|0|0|", "KY1|XRT|eve|Eve|70000|0|0|0|");
+                "BL1|FZR|bob|Bob|85000|0|0|0|", "BL1|XRR|dan|Dan|88000|0|0|0|", "KY1|XRT|eve|Eve|70000|0|0|0|", "KY1R|XRT|fay|Fay|72000|0|0|0|");
             r.Start().Send("ncn 1 alice Alice admin", AliceXrt, "mso 1 !top").Expect("MTC 1 ^7XRT ^5/^7 BL1");
             r.Expect("MTC 1 ^701. B^8 1:30.00 Bob^8");
             r.Expect("MTC 1 ^302. A^8 1:35.00 Alice^8 0:30.00 1:00.00 1:20.00^3 <---");
             r.Expect("MTC 1 ^703. A^8 1:39.00 Carl^8");
             r.Send("mso 1 !top FZR").Expect("MTC 1 ^701. ^8 1:25.00 Bob");
             r.Send("mso 1 !top KY1").Expect("MTC 1 ^701. ^8 1:10.00 Eve");
+            r.Send("mso 1 !top KY1R").Expect("MTC 1 ^701. ^8 1:12.00 Fay");
             r.Send("mso 1 !top 3").Expect("MTC 1 ^7XRT");
             Assert.StartsWith("MTC 1 ^703.", r.Expect("MTC 1 ^7"));
             r.Send("mso 1 !top filter A").Expect("MTC 1 ^301. A^8 1:35.00 Alice");
@@ -142,12 +143,14 @@ namespace LFSBuddy.Tests
         [Fact]
         public void J10_RunsAutoAndAliasActionsForAllowedUsers()
         {
-            using Run r = new Run("AliasAction=!hi@bob,carl|/msg hi {*}", "AutoAction=!go:!run&names.txt|/msg go:/msg now");
+            using Run r = new Run("AliasAction=!hi@bob,carl|/msg hi {*}|!yo@carl&names.txt|/msg yo", "AutoAction=!go:!run&names.txt|/msg go:/msg now");
             r.Write("names.txt", "Bob");
-            r.Start().Send(Alice, "ncn 2 bob Bob", "mso 1 !hi x", "mso 1 !go").None("MST /msg");
+            r.Start().Send(Alice, "ncn 2 bob Bob", "ncn 3 carl Carl", "mso 1 !hi x", "mso 1 !go", "mso 1 !yo").None("MST /msg");
             r.Send("mso 2 !hi a:b").Expect("MST /msg hi a:b");
             r.Send("mso 2 !run").Expect("MST /msg go");
             r.Expect("MST /msg now");
+            r.Send("mso 2 !yo").Expect("MST /msg yo");
+            r.Send("mso 3 !yo").Expect("MST /msg yo");
         }
 
         [Fact]
@@ -191,7 +194,7 @@ namespace LFSBuddy.Tests
         [Fact]
         public void J14_KeepsButtonChoicesPerUser()
         {
-            using Run r = new Run("MiscCmds=!opt|{typ} {UnitSpeed}");
+            using Run r = new Run("AdminCmds=", "GeneralCmds=", "MiscCmds=!opt|{typ} {UnitSpeed}");
             r.Start().Send(Alice, AliceXrt, "bfn 1 3").Expect("BTN 1 1 Sector time relative to: ");
             foreach (string button in new[] { "BTN 1 2 Session", "BTN 1 3 Server", "BTN 1 6 Show", "BTN 1 7 Hide", "BTN 1 9 Km/h", "BTN 1 10 Mph" })
                 r.Expect(button);
@@ -279,7 +282,7 @@ namespace LFSBuddy.Tests
         [Fact]
         public void J21_ClearsRaceControlMessages()
         {
-            using Run r = new Run("MessageTime=300", "AutoAction=!rc|/rcm Hi:/rcm_all");
+            using Run r = new Run("MessageTime=300", "AliasAction=", "AutoAction=!rc|/rcm Hi:/rcm_all");
             r.Start().Send(Alice, "mso 1 !rc").Expect("MST /rcm_all");
             r.Expect("MST /rcc_all", 2000);
         }
