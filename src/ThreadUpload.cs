@@ -67,6 +67,7 @@ public class ThreadUpload
             {
                 Console.WriteLine("Caught Error ftp.login:" + e.Message);
                 File.Delete(this.filenameDest);
+                ftp.Close();
                 return;
             }
 
