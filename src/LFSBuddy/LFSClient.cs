@@ -122,10 +122,10 @@ namespace LFSBuddy
 		
 		
 		string[] WinLicenseSystemActionLines;
-		string LicenseScroreCaption;
+		string LicenseScoreCaption;
 		bool ShowLicenseScore;
 		string MiscUserInfoFilePath;
-		MiscUserInfo cfu;
+		MiscUserInfo miscUserInfo;
 		
 		
 		
@@ -362,15 +362,15 @@ namespace LFSBuddy
 			WinLicenseSystemActionLines = settingsReader.Get("WinLicenseAction").Split('|');
 			
 								
-			LicenseScroreCaption = settingsReader.Get("LicenseScroreCaption");
+			LicenseScoreCaption = settingsReader.Get("LicenseScroreCaption");
 			try {
 				ShowLicenseScore = Boolean.Parse(settingsReader.Get("ShowLicenseScore"));
 			} catch (Exception) {}
 			MiscUserInfoFilePath = settingsReader.Get("MiscUserInfoFilePath");
 			if (MiscUserInfoFilePath == "")
 			{MiscUserInfoFilePath = "miscuserinfo.dat";}
-			cfu = new MiscUserInfo();
-			cfu.load(MiscUserInfoFilePath);
+			miscUserInfo = new MiscUserInfo();
+			miscUserInfo.load(MiscUserInfoFilePath);
 			
 			ViewFollowActionLines = settingsReader.Get("ArcadeViewAction");
 			ViewHeliActionLines = settingsReader.Get("HeliViewAction");
@@ -715,9 +715,9 @@ namespace LFSBuddy
 		private void CheckForFlooding(infoPlayer currInfoPlayer)
 		{
 			try {
-				DateTime trheth = DateTime.Now;
-				TimeSpan dateTimeSpan = trheth - currInfoPlayer.LastLine;
-				currInfoPlayer.LastLine = trheth;
+				DateTime now = DateTime.Now;
+				TimeSpan dateTimeSpan = now - currInfoPlayer.LastLine;
+				currInfoPlayer.LastLine = now;
 
 				if (dateTimeSpan.TotalMilliseconds < MaxFloodLinesTime) {
 					currInfoPlayer.floodcount++;
@@ -964,7 +964,7 @@ namespace LFSBuddy
 			// return true if authorized to process entry with pb
 			// return false denied.
 			
-			// Allow with syntax = access rules @ username1,username2,nickneme3
+			// Allow with syntax = access rules @ username1,username2,nickname3
 			//                   & path of file containing member to allow
 			bool bResult = true;
 			int a = reqline.IndexOf("@");
@@ -1043,9 +1043,9 @@ namespace LFSBuddy
         {
             int result = -1;
             int xpos = 1;
-                foreach (LFS.Db.DriverLapEntry PosusArr in lfsDb.GetTable(currentTrackName, currInfoPly.CName, filtervalue, false))
+                foreach (LFS.Db.DriverLapEntry entry in lfsDb.GetTable(currentTrackName, currInfoPly.CName, filtervalue, false))
                 {
-                    if (PosusArr.playerStats.userName.ToLower() == currInfoPly.userName.ToLower())
+                    if (entry.playerStats.userName.ToLower() == currInfoPly.userName.ToLower())
                     {
                         xpos = result + 1;
                         break;
@@ -1072,15 +1072,15 @@ namespace LFSBuddy
 				} else {
 					repCar = currInfoPlayer.CName;
 				}
-				ArrayList Posus = lfsDb.GetTable(currentTrackName,repCar);
+				ArrayList table = lfsDb.GetTable(currentTrackName,repCar);
 
 				int posqual = -1;
 				int ixcpt = 0;
-				int totlinesqual = Posus.Count;
+				int totlinesqual = table.Count;
 
-				foreach (LFS.Db.DriverLapEntry PosusArr in Posus)
+				foreach (LFS.Db.DriverLapEntry entry in table)
 				{
-					string nickuserqualPos = PosusArr.playerStats.nickName.Replace("^0","").Replace("^1","").Replace("^2","").Replace("^3","").Replace("^4","").Replace("^5","").Replace("^6","").Replace("^7","").Replace("^8","");
+					string nickuserqualPos = entry.playerStats.nickName.Replace("^0","").Replace("^1","").Replace("^2","").Replace("^3","").Replace("^4","").Replace("^5","").Replace("^6","").Replace("^7","").Replace("^8","");
 					if(nickuserqualPos == realnickName)
 					{
 						posqual = ixcpt;
@@ -1094,7 +1094,7 @@ namespace LFSBuddy
 					return new posQualUser(0,0,-1);
 				}
 
-				return new posQualUser(posqual+1,totlinesqual,(Posus[posqual] as LFS.Db.DriverLapEntry).group);
+				return new posQualUser(posqual+1,totlinesqual,(table[posqual] as LFS.Db.DriverLapEntry).group);
 			}
 			catch (Exception) {
 				return new posQualUser(0,0,-1);
@@ -1388,7 +1388,7 @@ namespace LFSBuddy
 					delayedSaveMiscDb = false;
 					imediateSaveMiscDb = false;
 					reloadtimeDB2 = DateTime.Now.AddSeconds(120);
-					cfu.save(MiscUserInfoFilePath);
+					miscUserInfo.save(MiscUserInfoFilePath);
 				}
 		
 				if (packet.Length > 3)
@@ -1465,7 +1465,7 @@ namespace LFSBuddy
 							if (currInfoPlayer != null)
 							{
 								totalPlayers = Dncn.Total;
-								cfu.retreive(currInfoPlayer);
+								miscUserInfo.retreive(currInfoPlayer);
 								string[] onConnectLinesUse = onConnectLines;
 								if(currInfoPlayer.CName == "")
 								{
@@ -1743,7 +1743,7 @@ namespace LFSBuddy
 												{if(currInfoPlayer.winLicenseTracks.IndexOf(currentTrackName) == -1)
 												{currInfoPlayer.winLicenseTracks +=  "+"+currentTrackName;}}
 												
-												cfu.update(currInfoPlayer);
+												miscUserInfo.update(currInfoPlayer);
 												delayedSaveMiscDb = true;
 												
 												UpdtProChallengeButton(currInfoPlayer);
@@ -2187,7 +2187,7 @@ namespace LFSBuddy
 									currInfoPlayer.unitSpeedKmh = false;
 								}
 								
-								cfu.update(currInfoPlayer);
+								miscUserInfo.update(currInfoPlayer);
 								delayedSaveMiscDb = true;
 								UpButton(currInfoPlayer);
 							}
@@ -2667,9 +2667,9 @@ namespace LFSBuddy
 						int ixcpt = 0;
 						int totlinesqual = foundusers.Count;
 
-						foreach (LFS.Db.DriverLapEntry PosusArr in foundusers)
+						foreach (LFS.Db.DriverLapEntry entry in foundusers)
 						{
-							if (PosusArr.playerStats.nickName.Replace("^0","").Replace("^1","").Replace("^2","").Replace("^3","").Replace("^4","").Replace("^5","").Replace("^6","").Replace("^7","").Replace("^8","").IndexOf(statSearch) != -1)
+							if (entry.playerStats.nickName.Replace("^0","").Replace("^1","").Replace("^2","").Replace("^3","").Replace("^4","").Replace("^5","").Replace("^6","").Replace("^7","").Replace("^8","").IndexOf(statSearch) != -1)
 						    {
 						        usfoundpos = ixcpt;
 						        break;
@@ -2842,15 +2842,15 @@ namespace LFSBuddy
 			{Console.WriteLine(string.Format("Track: {0} Car: {1} Filter: {2}",lrepTrack,scarglob,lrepFilter));}
 			
 			{
-				ArrayList Posus2 = lfsDb.GetTable(lrepTrack,scarglob,lrepFilter,false);
+				ArrayList table = lfsDb.GetTable(lrepTrack,scarglob,lrepFilter,false);
 
 				SendMsgToConnection(UCID,"^7"+scarglob + " ^5/^7 " + lrepTrack);
 				if(sx == 0) { sx = 14; }
-					for (int x=postotuserglobal-1;x>=0 && x<Math.Min(Posus2.Count,postotuserglobal+sx);x+=1)
+					for (int x=postotuserglobal-1;x>=0 && x<Math.Min(table.Count,postotuserglobal+sx);x+=1)
 					{
 						StringBuilder log1 = new StringBuilder();
-						string typUser = (Posus2[x] as LFS.Db.DriverLapEntry).userName;
-						string nickUser = (Posus2[x] as LFS.Db.DriverLapEntry).playerStats.nickName;
+						string typUser = (table[x] as LFS.Db.DriverLapEntry).userName;
+						string nickUser = (table[x] as LFS.Db.DriverLapEntry).playerStats.nickName;
 					
 						log1.Append(nickUser);
 						StringBuilder log1b = new StringBuilder();
@@ -2859,14 +2859,14 @@ namespace LFSBuddy
 							
 							string groupname = "";
 							// group letter of the entry
-							if((Posus2[x] as LFS.Db.DriverLapEntry).group != -1)
+							if((table[x] as LFS.Db.DriverLapEntry).group != -1)
 							{
-								groupname =((char)((Posus2[x] as LFS.Db.DriverLapEntry).group+65)).ToString();
+								groupname =((char)((table[x] as LFS.Db.DriverLapEntry).group+65)).ToString();
 							}
 							
 							log1b.AppendFormat("^3{0:00}. {3}^8 {1} {2}^8",
 								x+1,
-								timeConv.LongToHMS((Posus2[x] as LFS.Db.DriverLapEntry).playerStats.personalBestLapTime),
+								timeConv.LongToHMS((table[x] as LFS.Db.DriverLapEntry).playerStats.personalBestLapTime),
 								log1,
 								groupname
 							);
@@ -2875,15 +2875,15 @@ namespace LFSBuddy
 						{
 							string groupname = "";
 							// group letter of the entry
-							if((Posus2[x] as LFS.Db.DriverLapEntry).group != -1)
+							if((table[x] as LFS.Db.DriverLapEntry).group != -1)
 							{
-								groupname =((char)((Posus2[x] as LFS.Db.DriverLapEntry).group+65)).ToString();
+								groupname =((char)((table[x] as LFS.Db.DriverLapEntry).group+65)).ToString();
 							}
 							
 							
 							log1b.AppendFormat("^7{0:00}. {3}^8 {1} {2}^8",
 								x+1,
-								timeConv.LongToHMS((Posus2[x] as LFS.Db.DriverLapEntry).playerStats.personalBestLapTime),
+								timeConv.LongToHMS((table[x] as LFS.Db.DriverLapEntry).playerStats.personalBestLapTime),
 								log1,
 								groupname
 							);
@@ -2891,7 +2891,7 @@ namespace LFSBuddy
 						
                         for(int xx=0;xx<3;xx++)
                         {
-                        	long Gsplit = (Posus2[x] as LFS.Db.DriverLapEntry).playerStats.splitTime[xx];
+                        	long Gsplit = (table[x] as LFS.Db.DriverLapEntry).playerStats.splitTime[xx];
                             if (Gsplit != 0)
                             {
                                 log1b.Append(" ");
@@ -2948,7 +2948,7 @@ namespace LFSBuddy
 
 				string pcL = string.Format("{0:000}",currInfoPlayer.winLicenseCount);
 				
-				AddButton(60, 2, 30, 5, currInfoPlayer.UCID, btnID.BUT_CUP1, "", LicenseScroreCaption, false, false);
+				AddButton(60, 2, 30, 5, currInfoPlayer.UCID, btnID.BUT_CUP1, "", LicenseScoreCaption, false, false);
 				AddButton(90, 2, 5, 5, currInfoPlayer.UCID, btnID.BUT_CUP, "", pcL, false, false);
 			}
 		}
