@@ -245,14 +245,10 @@ namespace LFSBuddy
 			} catch (Exception) {}
 			
 			// Get Tracks Actions
-			string s1Action = "";
-			s1Action = settingsReader.Get ("Split1Action");
-			string s2Action = "";
-			s2Action = settingsReader.Get("Split2Action");
-			string s3Action = "";
-			s3Action = settingsReader.Get("Split3Action");
-			string lAction = "";
-			lAction = settingsReader.Get("LapTimeAction");
+			string s1Action = settingsReader.Get ("Split1Action");
+			string s2Action = settingsReader.Get("Split2Action");
+			string s3Action = settingsReader.Get("Split3Action");
+			string lAction = settingsReader.Get("LapTimeAction");
 			
 			string trackInfoFilePath = settingsReader.Get("TrackInfoFile");
 			trackInfo = new trackCarData(trackInfoFilePath,s1Action,s2Action,s3Action,lAction,false);
@@ -337,7 +333,6 @@ namespace LFSBuddy
 			{s += '|';}
 			autoActionLines = (s+settingsReader.Get("AutoAction")).Split('|',StringSplitOptions.RemoveEmptyEntries);
 				
-			s = "";
 			s = settingsReader.Get("AdminCmds");
 			if (!s.EndsWith("|"))
 			{s += '|';}
@@ -675,8 +670,7 @@ namespace LFSBuddy
 				if (spcmd.Length == 3)
 				{
 					string cmdview=spcmd[2].ToLower();
-					infoPlayer currInfoPlayer = null;
-					currInfoPlayer = listOfPlayers.getPlayerByUserName(spcmd[1].ToLower());
+					infoPlayer currInfoPlayer = listOfPlayers.getPlayerByUserName(spcmd[1].ToLower());
 					if (currInfoPlayer != null)
 					{
 						int ingameCam = 3;
@@ -727,8 +721,7 @@ namespace LFSBuddy
 				}
 				if (currInfoPlayer.floodcount > MaxFloodLines) {
 					currInfoPlayer.floodcount = 0;
-					string actline = FloodAction;
-					MyActionScript(currInfoPlayer, actline, '|', false);
+					MyActionScript(currInfoPlayer, FloodAction, '|', false);
 				}
 			} catch (Exception e) {
 				Console.WriteLine(e.ToString());
@@ -746,7 +739,7 @@ namespace LFSBuddy
 			// Display Default Top Car
 			string outmessage = "Error: No car with that name.";
 			
-			string descrUser = cmd.Split(' ')[1].ToString().Trim();
+			string descrUser = cmd.Split(' ')[1].Trim();
 			
 			if(shortCarNames.IndexOf(descrUser) != -1)
 			{
@@ -1253,8 +1246,7 @@ namespace LFSBuddy
 									{Console.WriteLine(string.Format("*** Username:{0} = Bad License: run the script",currInfoPlayer.userName));}
 									foreach(string alineS in NoLicenseActionLines)
 									{
-										string actionS = alineS;
-										MyActionScript(currInfoPlayer,actionS,'|',true);
+										MyActionScript(currInfoPlayer,alineS,'|',true);
 									}
 									return;
 								}
@@ -1264,8 +1256,7 @@ namespace LFSBuddy
 								{Console.WriteLine(string.Format("*** Username:{0} = good License: run the script",currInfoPlayer.userName));}
 								foreach(string alineS in LicensedActionLines)
 								{
-									string actionS = alineS;
-									MyActionScript(currInfoPlayer,actionS,'|',true);
+									MyActionScript(currInfoPlayer,alineS,'|',true);
 								}
 							}
 							
@@ -1505,8 +1496,7 @@ namespace LFSBuddy
 								
 								foreach(string alineS in onConnectLinesUse)
 								{
-									string actionS = alineS;
-									MyActionScript(currInfoPlayer,actionS,'|',true);
+									MyActionScript(currInfoPlayer,alineS,'|',true);
 								}
 							}
 							else
@@ -1584,8 +1574,7 @@ namespace LFSBuddy
 							if (currInfoPlayer != null)
 							{
 								// Player entered PitLane
-								string actline = EnterPitAction;
-								MyActionScript(currInfoPlayer,actline,'|',false);
+								MyActionScript(currInfoPlayer,EnterPitAction,'|',false);
 							}
 							else
 							{
@@ -1605,8 +1594,7 @@ namespace LFSBuddy
 								currInfoPlayer.showButton = false;
 								
 								ClearButton(currInfoPlayer);
-								string actline = LeaveRaceAction;
-								MyActionScript(currInfoPlayer,actline,'|',false);
+								MyActionScript(currInfoPlayer,LeaveRaceAction,'|',false);
 								listOfPlayers.removeIndexPLID(DPLL.PLID);
 							}
 							else
@@ -2800,32 +2788,27 @@ namespace LFSBuddy
 						try	{lrepFilter = packettop[x];}
 						catch	{lrepFilter = "";}
 					} else {
-						int indcho = 0;
 						bool isfound = false;
 						foreach (string shCName in shortCarNames)
 						{
 							if (packettop[x].IndexOf(shCName) != -1)
 							{   
-								scarglob = (string)shortCarNames[indcho];
+								scarglob = shCName;
 								isfound = true;
 								break;
 							}
-							indcho+=1;
 						}
 						
 						if (!isfound)
 						{
-							indcho = 0;
-							isfound = false;
 							foreach (string shCTName in shortTrackNames)
 							{
 								if (packettop[x].IndexOf(shCTName) != -1 && packettop[x].IndexOf(shCTName+"R") == -1)
 								{   
-									lrepTrack = (string)shortTrackNames[indcho];
+									lrepTrack = shCTName;
 									isfound = true;
 									break;
 								}
-								indcho+=1;
 							}
 							
 							if (!isfound) {
