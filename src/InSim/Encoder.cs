@@ -45,11 +45,11 @@ namespace InSim
             return new Byte[] { 4, (Byte)type, (Byte)reqi, (Byte)subt };
         }
 
-        public static Byte[] TINY_NONE() { return IS_TINY(3, 0, 0); }
-        public static Byte[] ISC() { return IS_TINY(3, 0, 2); }
-        public static Byte[] SST() { return IS_TINY(3, 1, 7); }
-        public static Byte[] NCN() { return IS_TINY(3, 1, 13); }
-        public static Byte[] NPL() { return IS_TINY(3, 1, 14); }
+        public static Byte[] TINY_NONE() { return IS_TINY((int)TypePack.ISP_TINY, 0, 0); }
+        public static Byte[] ISC() { return IS_TINY((int)TypePack.ISP_TINY, 0, 2); }
+        public static Byte[] SST() { return IS_TINY((int)TypePack.ISP_TINY, 1, 7); }
+        public static Byte[] NCN() { return IS_TINY((int)TypePack.ISP_TINY, 1, 13); }
+        public static Byte[] NPL() { return IS_TINY((int)TypePack.ISP_TINY, 1, 14); }
 
         public static Byte[] NLI(int interval)
         {

@@ -46,8 +46,8 @@ namespace LFSBuddy
 		int port;
 		string PrivMessSpbLastLow;
 		string PrivMessSpbLastUp;
-		string[] PrivMessSpbLow = new string[3];
-		string[] PrivMessSpbUp = new string[3];
+		string[] PrivMessSpbLow = new string[(int)paramBuddy.maxSplit];
+		string[] PrivMessSpbUp = new string[(int)paramBuddy.maxSplit];
 		int raceLaps;
 		string RaceStartAction;
 		System.Timers.Timer ScheduleTimer;
@@ -391,7 +391,7 @@ namespace LFSBuddy
 			noVoteInRaceActionLines = settingsReader.Get("noVoteInRaceAction");
 
 
-			for (int x=0;x<3;x++)
+			for (int x=0;x<(int)paramBuddy.maxSplit;x++)
 			{
 				PrivMessSpbLow[x] = settingsReader.Get("PrivMessSpb"+(x+1).ToString()+"Low");
 				PrivMessSpbUp[x] = settingsReader.Get("PrivMessSpb"+(x+1).ToString()+"Up");
@@ -730,7 +730,7 @@ namespace LFSBuddy
 
 		private void ClearButton(infoPlayer currInfoPlayer)
 		{
-			byte[] packet=InSim.Encoder.BFN(1,currInfoPlayer.UCID,0);
+			byte[] packet=InSim.Encoder.BFN((int)InSim.ButtonFunction.BFN_CLEAR,currInfoPlayer.UCID,0);
 			                insimConnection.Send(packet,packet.Length);
 		}
 		
@@ -760,7 +760,7 @@ namespace LFSBuddy
 				cmd = "!"+cmd.Substring(1);
 				User.splitLast = 0;
 				
-				for(int xx=0;xx<3;xx++)
+				for(int xx=0;xx<(int)paramBuddy.maxSplit;xx++)
 				{
 					User.sessBestSplitDiff[xx] = 0;
 				}
@@ -789,7 +789,7 @@ namespace LFSBuddy
 						case 'P':
 						case 'W':
 							outmessage = "PB ";
-							for(int xx=0;xx<3;xx++)
+							for(int xx=0;xx<(int)paramBuddy.maxSplit;xx++)
 							{
 								if(User.PBBestSplitDiff[xx] != 0)
 								{
@@ -804,7 +804,7 @@ namespace LFSBuddy
 						
 						case 'S':
 							outmessage = "Sess ";
-							for(int xx=0;xx<3;xx++)
+							for(int xx=0;xx<(int)paramBuddy.maxSplit;xx++)
 							{
 								if(User.sessBestSplitDiff[xx] != 0)
 								{
@@ -1193,7 +1193,7 @@ namespace LFSBuddy
 				case ConsoleCtrl.ConsoleEvent.CtrlBreak:
 				
 					// Console is exiting
-					byte[] Packet = InSim.Encoder.IS_TINY(3,0,2);
+					byte[] Packet = InSim.Encoder.ISC();
 					insimConnection.Send(Packet,Packet.Length);
 					Environment.Exit(-1);
 
@@ -1344,10 +1344,10 @@ namespace LFSBuddy
 		private void Loop(InSim.Connect insimConnection)
 		{
 			bool _init = true;
-			DateTime reloadtimeDB =  DateTime.Now.AddSeconds(120);
+			DateTime reloadtimeDB =  DateTime.Now.AddSeconds((int)paramBuddy.delayedSave);
 			bool bCpt1 = false;
 			bool bCpt2 = false;
-			DateTime reloadtimeDB2 = DateTime.Now.AddSeconds(120);
+			DateTime reloadtimeDB2 = DateTime.Now.AddSeconds((int)paramBuddy.delayedSave);
 			string msgCpt1;
 			infoPlayer currInfoPlayer;
 			
@@ -1370,7 +1370,7 @@ namespace LFSBuddy
 				{
 					delayedSaveDb = false;
 					imediateSaveDb = false;
-					reloadtimeDB = DateTime.Now.AddSeconds(120);
+					reloadtimeDB = DateTime.Now.AddSeconds((int)paramBuddy.delayedSave);
 					lfsDb.Save();
 				}
 
@@ -1378,7 +1378,7 @@ namespace LFSBuddy
 				{
 					delayedSaveMiscDb = false;
 					imediateSaveMiscDb = false;
-					reloadtimeDB2 = DateTime.Now.AddSeconds(120);
+					reloadtimeDB2 = DateTime.Now.AddSeconds((int)paramBuddy.delayedSave);
 					miscUserInfo.save(MiscUserInfoFilePath);
 				}
 		
@@ -2098,16 +2098,16 @@ namespace LFSBuddy
 							currInfoPlayer = listOfPlayers.getPlayerByPLID(DPen.PLID);
 							if (currInfoPlayer != null)
 							{
-								if (DPen.NewPen == 3) {
+								if (DPen.NewPen == (int)InSim.PenaltyType.PENALTY_SG) {
 									ActionOnStopGoPenalty(currInfoPlayer);
 								}
-								if (DPen.NewPen == 1) {
+								if (DPen.NewPen == (int)InSim.PenaltyType.PENALTY_DT) {
 									ActionOnDriveThroughPenalty(currInfoPlayer);
 								}
-								if (DPen.NewPen == 5) {
+								if (DPen.NewPen == (int)InSim.PenaltyType.PENALTY_30) {
 									ActionOn30SecondTimePenalty(currInfoPlayer);
 								}
-								if (DPen.NewPen == 6) {
+								if (DPen.NewPen == (int)InSim.PenaltyType.PENALTY_45) {
 									ActionOn45SecondTimePenalty(currInfoPlayer);
 								}
 							}
@@ -2142,35 +2142,35 @@ namespace LFSBuddy
 							currInfoPlayer = listOfPlayers.getPlayerByUCID(DecodBTC.UCID);
 							if (currInfoPlayer != null)
 							{
-								if (DecodBTC.ClickID == 2)
+								if (DecodBTC.ClickID == (int)btnID.BUT_SESS)
 								{
 									currInfoPlayer.viewSPBSplit = 'S';
 								}
 								
-								if (DecodBTC.ClickID == 3)
+								if (DecodBTC.ClickID == (int)btnID.BUT_PB)
 								{
 									currInfoPlayer.viewSPBSplit = 'P';
 								}
 								
-                                if (DecodBTC.ClickID == 4)
+                                if (DecodBTC.ClickID == (int)btnID.BUT_WR)
 								{
 									currInfoPlayer.viewSPBSplit = 'W';
 								}
 								
-								if (DecodBTC.ClickID == 6)
+								if (DecodBTC.ClickID == (int)btnID.BUT_SHOW)
 								{
 									currInfoPlayer.showSplitPB = true;
 								}
 								
-								if (DecodBTC.ClickID == 7)
+								if (DecodBTC.ClickID == (int)btnID.BUT_HIDE)
 								{
 									currInfoPlayer.showSplitPB = false;
 								}
-								if (DecodBTC.ClickID == 9)
+								if (DecodBTC.ClickID == (int)btnID.BUT_KMH)
 								{
 									currInfoPlayer.unitSpeedKmh = true;
 								}
-								if (DecodBTC.ClickID == 10)
+								if (DecodBTC.ClickID == (int)btnID.BUT_MPH)
 								{
 									currInfoPlayer.unitSpeedKmh = false;
 								}
@@ -2293,7 +2293,7 @@ namespace LFSBuddy
 									{
 										// Cancel the vote and notify the voter
 										try {
-											byte[] Packet = InSim.Encoder.IS_TINY(3,0,5);
+											byte[] Packet = InSim.Encoder.IS_TINY((int)InSim.TypePack.ISP_TINY,0,5);
 											insimConnection.Send(Packet,Packet.Length);
 											
 											MyActionScript(currInfoPlayer, noVoteMinRacersActionLines,'|',true);
@@ -2306,11 +2306,11 @@ namespace LFSBuddy
 								
 								switch(DVTN.action)
 								{
-									case 1:
+									case (int)InSim.VoteAction.VOTE_END:
 										allowed = voteEndRaceAllowed; break;
-									case 2:
+									case (int)InSim.VoteAction.VOTE_RESTART:
 										allowed = voteRestartAllowed; break;
-									case 3:
+									case (int)InSim.VoteAction.VOTE_QUALIFY:
 										allowed = voteQualifyAllowed; break;
 									default:
 										break;
@@ -2323,7 +2323,7 @@ namespace LFSBuddy
 								{
 									if(InRace)
 									{
-										byte[] Packet = InSim.Encoder.IS_TINY(3,0,5);
+										byte[] Packet = InSim.Encoder.IS_TINY((int)InSim.TypePack.ISP_TINY,0,5);
 									insimConnection.Send(Packet,Packet.Length);
 									
 										MyActionScript(currInfoPlayer, noVoteInRaceActionLines,'|',true);
@@ -2674,7 +2674,7 @@ namespace LFSBuddy
 							SendMsgToConnection(UCID,string.Format("{3}/{4}. {0}^8 {1} {2}",log1,timeConv.LongToHMS((foundusers[usfoundpos] as LFS.Db.DriverLapEntry).playerStats.personalBestLapTime),shCName,usfoundpos+1,totlinesqual));
 							
                             StringBuilder log2 = new StringBuilder();
-                            for(int xx=0;xx<3;xx++)
+                            for(int xx=0;xx<(int)paramBuddy.maxSplit;xx++)
                             {
                             	long Gsplit = (foundusers[usfoundpos] as LFS.Db.DriverLapEntry).playerStats.splitTime[xx];
                                 if (Gsplit != 0)
@@ -2872,7 +2872,7 @@ namespace LFSBuddy
 							);
 						}
 						
-                        for(int xx=0;xx<3;xx++)
+                        for(int xx=0;xx<(int)paramBuddy.maxSplit;xx++)
                         {
                         	long Gsplit = (table[x] as LFS.Db.DriverLapEntry).playerStats.splitTime[xx];
                             if (Gsplit != 0)
