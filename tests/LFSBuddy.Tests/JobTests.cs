@@ -8,13 +8,13 @@ using Xunit;
 
 namespace LFSBuddy.Tests
 {
-    /// <summary>One test a job of the program (shared/JOBS.md), driven through the stand-in host.</summary>
+    /// <summary>One test a job of the program, driven through the stand-in host.</summary>
     public class JobTests
     {
         const string Alice = "ncn 1 alice Alice", AliceXrt = "npl 1 1 XRT";
 
         [Fact]
-        public void J01_ConnectsOverTcpAsksForStateAndAnswersKeepAlive()
+        public void ConnectsOverTcpAsksForStateAndAnswersKeepAlive()
         {
             using Run r = new Run().Start();
             r.Cursor = 0;
@@ -25,7 +25,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J02_WorksOverUdp()
+        public void WorksOverUdp()
         {
             using Run r = new Run("TCPmode=false").Start();
             r.Send("ncn 1 alice Alice", "mso 1 !lss").Expect("MTC 1 ^7Welcome Alice");
@@ -34,7 +34,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J03_WelcomesByAccessLevel()
+        public void WelcomesByAccessLevel()
         {
             using Run r = new Run("ConnectMsg=Hi {Nickname}", "ConnectVipMsg=VIP {Nickname}", "ConnectModoMsg=Mod {Nickname}",
                 "ConnectAdminMsg=Admin {Nickname}|Car {Car}");
@@ -45,7 +45,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J04_KeepsConnectionsAndPlayers()
+        public void KeepsConnectionsAndPlayers()
         {
             using Run r = new Run("PBAction=/msg PB {Nickname} {Car} {LapTime}", "EnterPitAction=/msg Pit {Nickname}", "LeaveRaceAction=/msg Left {Nickname}");
             r.Start().Send(Alice, "ncn 2 bob Bob", AliceXrt, "cpr 1 Ally", "lap 1 1:40.00").Expect("MST /msg PB Ally XRT 1:40.00");
@@ -61,7 +61,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J05_SavesLapsAndPersonalBests()
+        public void SavesLapsAndPersonalBests()
         {
             using Run r = new Run("LapTimeAction=Lap {LapTime}", "PBAction=/msg PB {LapTime} {BestLapTime}");
             r.Write("trackinfo.txt", "BL1|XRT|1:30.00|2:00.00");
@@ -77,7 +77,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J06_SendsSplitMessagesByView()
+        public void SendsSplitMessagesByView()
         {
             using Run r = new Run("Split1Action=/msg S1 {SplitTime}", "Split3Action=/msg S3 {SplitTime}", "PrivMessSpb1Low=Low {typ} {CurSplit}",
                 "PrivMessSpb1Up=Up {typ} {DiffSplit}", "PrivMessSpb3Low=Low3 {typ}", "PrivMessSpbLastLow=LastLow {LapTime}", "PrivMessSpbLastUp=LastUp {LapTime}");
@@ -92,7 +92,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J07_ShowsTablesAndStats()
+        public void ShowsTablesAndStats()
         {
             using Run r = new Run();
             r.Write("PB.dat", "BL1|XRT|alice|Alice|95000|30000|60000|80000|A", "BL1|XRT|bob|Bob|90000|0|0|0|B", "BL1|XRT|carl|Carl|99000|0|0|0|A",
@@ -120,7 +120,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J08_AnswersAdminCommandsToAdminsOnly()
+        public void AnswersAdminCommandsToAdminsOnly()
         {
             using Run r = new Run("MiscCmds=!vmp|Min {voteMinimumPlayers}", "LicenseSystemUpAction=");
             r.Start().Send("ncn 1 root Root admin", "ncn 2 bob Bob", "mso 2 !ver").Expect("MTC 2 Bob you do not have admin rights");
@@ -134,14 +134,14 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J09_ChangesAPlayersCamera()
+        public void ChangesAPlayersCamera()
         {
             using Run r = new Run();
             r.Start().Send(Alice, "ncn 2 bob Bob", "npl 2 5 XRT", "mso 1 !carview bob heli").Expect("SCC 5 1");
         }
 
         [Fact]
-        public void J10_RunsAutoAndAliasActionsForAllowedUsers()
+        public void RunsAutoAndAliasActionsForAllowedUsers()
         {
             using Run r = new Run("AliasAction=!hi@bob,carl|/msg hi {*}|!yo@carl&names.txt|/msg yo", "AutoAction=!go:!run&names.txt|/msg go:/msg now");
             r.Write("names.txt", "Bob");
@@ -154,7 +154,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J11_GuardsAgainstFlooding()
+        public void GuardsAgainstFlooding()
         {
             using Run r = new Run("MaxFloodLines=2", "MaxFloodLinesTime=5000", "FloodAction=/msg flood {Nickname}");
             r.Start().Send(Alice, "mso 1 a", "mso 1 b").None("flood");
@@ -162,7 +162,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J12_ActsOnPenalties()
+        public void ActsOnPenalties()
         {
             using Run r = new Run("MaxDriveThroughPenalties=1", "MaxStopGoPenalties=1", "DriveThroughPenaltyAction=/msg DT {Nickname}",
                 "StopGoPenaltyAction=/msg SG", "Time30PenaltyAction=/msg P30", "Time45PenaltyAction=/msg P45");
@@ -174,7 +174,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J13_WatchesIdleStuntAndAcceleration()
+        public void WatchesIdleStuntAndAcceleration()
         {
             using Run r = new Run("OnIdleTimeout1=1", "OnIdleTimeout2=2", "OnIdleAction1=/msg idle1 {Nickname}", "OnIdleAction2=/msg idle2",
                 "MinAngleVelocity=100", "AngleVelocityAction=/msg spin {AngleVelocity}", "MaxNbInStunt=3", "MaxNbInStuntAction=/msg stunt",
@@ -192,7 +192,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J14_KeepsButtonChoicesPerUser()
+        public void KeepsButtonChoicesPerUser()
         {
             using Run r = new Run("AdminCmds=", "GeneralCmds=", "MiscCmds=!opt|{typ} {UnitSpeed}");
             r.Start().Send(Alice, AliceXrt, "bfn 1 3").Expect("BTN 1 1 Sector time relative to: ");
@@ -206,7 +206,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J15_GivesAndWinsLicences()
+        public void GivesAndWinsLicences()
         {
             using Run r = new Run("CheckLicense=true", "NoLicenseAction=NoLic {Nickname}", "LicensedAction=Lic {Nickname}",
                 "WinLicenseAction=/msg Win {Nickname} {LapTime}", "LicenseScroreCaption=Cups", "PBAction=/msg PB");
@@ -227,7 +227,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J16_ControlsVotes()
+        public void ControlsVotes()
         {
             using Run r = new Run("voteMinimumPlayers=5", "voteRestartAllowed=false", "noVoteMinRacersAction=TooFew", "noVoteInRaceAction=NoRestart");
             r.Start().Send(Alice, "ncn 2 bob Bob", "vtn 1 2").None("TINY VTC");
@@ -239,7 +239,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J17_TellsPitStops()
+        public void TellsPitStops()
         {
             using Run r = new Run("BeginPitPrivMess=Begin {Work}", "OnBeginPit=/msg OB {Work}", "EndPitPrivMess=End {PitTime}", "OnEndPit=/msg OE {PitTime}");
             r.Start().Send(Alice, AliceXrt, "pit 1 131080").Expect("MTC 1 Begin PSE_FR_WHL PSE_REFUEL");
@@ -249,7 +249,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J18_ActsOnCameraViews()
+        public void ActsOnCameraViews()
         {
             string[] keys = { "ArcadeViewAction", "HeliViewAction", "TVViewAction", "CockpitViewAction", "CustomViewAction" };
             using Run r = new Run(Array.ConvertAll(keys, k => k + "=" + k));
@@ -259,7 +259,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J19_StartsRacesAndSeesThemEnd()
+        public void StartsRacesAndSeesThemEnd()
         {
             using Run r = new Run("RaceStartAction=/msg Go", "voteRestartAllowed=false", "noVoteInRaceAction=NoRestart");
             r.Start().Send(Alice, "ncn 2 bob Bob", AliceXrt, "npl 2 2 XRT");
@@ -271,7 +271,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J20_RunsScheduledActionsOnceAtTheirMinute()
+        public void RunsScheduledActionsOnceAtTheirMinute()
         {
             if (DateTime.Now.Second > 50) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
             using Run r = new Run("ScheduledAction=" + DateTime.Now.AddMinutes(1).ToString("H'h'mm") + ":" + DateTime.Now.DayOfWeek + DateTime.Now.ToString(" H'h'mm") + "|/msg Now");
@@ -280,7 +280,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J21_ClearsRaceControlMessages()
+        public void ClearsRaceControlMessages()
         {
             using Run r = new Run("MessageTime=300", "AliasAction=", "AutoAction=!rc|/rcm Hi:/rcm_all");
             r.Start().Send(Alice, "mso 1 !rc").Expect("MST /rcm_all");
@@ -288,7 +288,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J22_MergesTheSyncDatabase()
+        public void MergesTheSyncDatabase()
         {
             using Run r = new Run("PBAction=/msg PB");
             r.Write("PB.dat", "BL1|XRT|alice|Alice|95000|0|0|0|", "BL1|XRT|carl|Carl|92000|0|0|0|");
@@ -303,7 +303,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J22_ReloadsTheSyncDatabaseOnItsTimer()
+        public void ReloadsTheSyncDatabaseOnItsTimer()
         {
             using Run r = new Run("SyncDatabaseReloadTime=1");
             r.Start().Send("ncn 1 root Root admin");
@@ -313,7 +313,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J23_UploadsTheDatabaseByFtp()
+        public void UploadsTheDatabaseByFtp()
         {
             int port = Run.FreePort();
             using Run r = new Run("FtpServer=127.0.0.1:" + port, "FtpLogin=u", "FtpPasswd=p", "FtpRemotePath=/", "PBAction=/msg PB");
@@ -331,7 +331,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J24_ComparesWithWorldRecords()
+        public void ComparesWithWorldRecords()
         {
             int port = Run.FreePort();
             using Process pubstat = Process.Start("python3", $"{Run.Root}/stubs/PubStat/pubstat.py {port}");
@@ -351,7 +351,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J25_ClosesOnCtrlC()
+        public void ClosesOnCtrlC()
         {
             using Run r = new Run();
             r.Start(false);
@@ -363,14 +363,14 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J26_TellsThePlayersHelps()
+        public void TellsThePlayersHelps()
         {
             using Run r = new Run("ShowPlayerControl=true");
             r.Start().Send(Alice, "npl 1 1 XRT 520").Expect("MST /msg PIF_AUTOGEARS PIF_AUTOCLUTCH");
         }
 
         [Fact]
-        public void J27_PrintsDecodedPacketsInDebugMode()
+        public void PrintsDecodedPacketsInDebugMode()
         {
             using Run r = new Run("DebugMode=true");
             r.Start().Send(Alice, AliceXrt).Expect("NCN UCID=1 Admin=0 Total=2 userName=alice nickName=Alice");
@@ -378,7 +378,7 @@ namespace LFSBuddy.Tests
         }
 
         [Fact]
-        public void J28_AsksForPlayersAgainWhenTheHostRestarts()
+        public void AsksForPlayersAgainWhenTheHostRestarts()
         {
             using Run r = new Run();
             r.Start().Send("ism").Expect("TINY NCN");
