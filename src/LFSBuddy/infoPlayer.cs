@@ -45,12 +45,12 @@ namespace LFSBuddy
 
 		// Laps and splits
 		public long PBLTime;
-		public long[] PBSplit = new long[3];
+		public long[] PBSplit = new long[(int)paramBuddy.maxSplit];
 		public long sessBestLap;
-		public long[] sessBestSplit = new long[3];
-		public long[] PBBestSplitDiff = new long[3];
+		public long[] sessBestSplit = new long[(int)paramBuddy.maxSplit];
+		public long[] PBBestSplitDiff = new long[(int)paramBuddy.maxSplit];
 		public long PBBestSplitDiffLast;
-		public long[] sessBestSplitDiff = new long[3];
+		public long[] sessBestSplitDiff = new long[(int)paramBuddy.maxSplit];
 		public long sessBestSplitDiffLast;
 		public bool newPBBestSplit;
 		public bool newSessBestSplit;
